@@ -406,7 +406,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    /// </summary>
    /// <param name="outputPort">The output port to force unlock (1-based)</param>
    /// <returns>A Task of bool, true if the device acknowledged the unlock command</returns>
-   public Task ForceUnlockOutputAsync(int outputPort)
+   public Task<bool> ForceUnlockOutputAsync(int outputPort)
       {
       _classLogger.Debug("[{Device}]:Sending Command: Force Unlock Output Port={Port}", this, outputPort);
       // A block is a header line, its entries, and a blank line that ends it.
@@ -419,7 +419,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    /// </summary>
    /// <param name="outputPort">The output port to lock (1-based)</param>
    /// <returns>A Task of bool, true if the device acknowledged the lock command</returns>
-   public Task LockOutputAsync(int outputPort)
+   public Task<bool> LockOutputAsync(int outputPort)
       {
       _classLogger.Debug("[{Device}]: Sending Command: Lock Output port={Port}", this, outputPort);
       string command = $"VIDEO OUTPUT LOCKS:\n{outputPort} O\n\n";
@@ -432,7 +432,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    /// <returns>A Task of bool, true if the device acknowledged the status request</returns>
    /// <param name="blockHeader">The header to respond with</param>
    /// <exception cref="T:System.ArgumentNullException">Bad Block Header</exception>
-   public Task RequestStatusDumpAsync(string blockHeader)
+   public Task<bool> RequestStatusDumpAsync(string blockHeader)
       {
       ClassLogger.Debug("[{Device}]: Sending Command: Request Status Dump for Block={BlockHeader}", this,
          blockHeader);
@@ -452,7 +452,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    /// <param name="label">The new label text</param>
    /// <returns>A Task of bool, true if the device acknowledged the label change</returns>
    /// <exception cref="T:System.ArgumentNullException">Bad label text</exception>
-   public Task SetInputLabelAsync(int inputPort, string label)
+   public Task<bool> SetInputLabelAsync(int inputPort, string label)
       {
       if (label == null)
          {
@@ -473,7 +473,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    /// <param name="label">The new label text</param>
    /// <returns>A Task of bool, true if the device acknowledged the label change</returns>
    /// <exception cref="T:System.ArgumentNullException">Bad label text</exception>
-   public Task SetOutputLabelAsync(int outputPort, string label)
+   public Task<bool> SetOutputLabelAsync(int outputPort, string label)
       {
       if (label == null)
          {
@@ -491,7 +491,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    /// <param name="outputPort">The output port number to enact the route change (1-based)</param>
    /// <param name="inputPort">The input port number wired to the output port (1-based)</param>
    /// <returns>true if the route change was acknowledged by the device</returns>
-   public Task SetRouteAsync(int outputPort, int inputPort)
+   public Task<bool> SetRouteAsync(int outputPort, int inputPort)
       {
       _classLogger.Debug("[{Device}]:Sending Command: Set Route Output={Output} Input={Input}", this, outputPort, inputPort);
       var command = $"VIDEO OUTPUT ROUTING:\n{outputPort} {inputPort}\n\n";
@@ -503,7 +503,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    /// </summary>
    /// <param name="outputPort">The port number to unlock (1-based)</param>
    /// <returns>A Task of bool, true if the device acknowledged the unlock command</returns>
-   public Task UnlockOutputAsync(int outputPort)
+   public Task<bool> UnlockOutputAsync(int outputPort)
       {
       _classLogger.Debug("[{Device}]:Sending Command: Unlock Output port={Port}", this, outputPort);
       string command = $"VIDEO OUTPUT LOCKS:\n{outputPort} U\n\n";
