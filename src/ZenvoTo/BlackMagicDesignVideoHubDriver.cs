@@ -696,7 +696,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
 
             // Checked before block parsing, so an ACK or NAK line also discards any half-collected
             // block rather than dispatching it.
-            if (line.Contains(ACK_TOKEN))
+            if (line == ACK_TOKEN)
                {
                ClassLogger.Verbose("[{Device}]: Received ACK", this);
                _currentHeader = null;
@@ -707,8 +707,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
                continue;
                }
 
-            // "NAK" is tested after "ACK", so a line holding both is treated as success.
-            if (line.Contains(NACK_TOKEN))
+            if (line == NACK_TOKEN)
                {
                ClassLogger.Warning("[{Device}]: Received NACK or BUSY response]", this);
                _currentHeader = null;
@@ -783,7 +782,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
          TaskCompletionSource<bool> getMessageTask = new(_cancelActivities.Token);
 
          // this TaskCompletionSource will unblock if the timeout cancellation is reached
-         CancellationTokenSource timeoutToken = new(wait_time);
+         using CancellationTokenSource timeoutToken = new(wait_time);
          TaskCompletionSource<bool> timeout = new();
          _ = timeoutToken.Token.Register(() => timeout.SetResult(true));
 
@@ -800,6 +799,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
             }
          catch (Exception e)
             {
+            AckFunctionReceived -= OnAckFunctionReceived;
             if (_cancelActivities.IsCancellationRequested)
                {
                return false;
@@ -811,6 +811,8 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
 
          // block here until the function is either successful, the full timeout has elapsed, or the transport is cancelled
          Task<bool> completedTask = await Task.WhenAny(messageTask, timeout.Task);
+         // A wait that ends without a response leaves no handler behind to take a later one.
+         AckFunctionReceived -= OnAckFunctionReceived;
          // An Unregister during the wait makes the call fail even if the device already
          // acknowledged.
          if (!_registered)
@@ -823,7 +825,11 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
             ClassLogger.Warning("[{Device}] Timed Out waiting for response on message {Message}", this, message);
             // After a timeout any partial input is discarded so a stale fragment cannot merge with
             // the next response.
-            _buffer.Clear();
+            lock (_receiveProcessLock)
+               {
+               _buffer.Clear();
+               }
+
             return false;
             }
 

@@ -151,6 +151,15 @@ public class DriverTests
       }
 
    [Fact]
+   public async Task LabelsHoldingAckOrNakStayLabelsAndAnswerNoCommand()
+      {
+      _transport.Reply = "INPUT LABELS:\n1 TRACK CAM\n2 SNAKE CAM\n\nNAK\n\n";
+
+      Assert.False(await _driver.SetRouteAsync(1, 2));
+      Assert.Equal(new Dictionary<int, string> { [1] = "TRACK CAM", [2] = "SNAKE CAM" }, _driver.InputLabels);
+      }
+
+   [Fact]
    public async Task LineBreaksInALabelBecomeSpaces()
       {
       await _driver.SetOutputLabelAsync(3, "A\r\nB");
