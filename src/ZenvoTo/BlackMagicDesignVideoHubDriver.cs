@@ -775,14 +775,12 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
       try
          {
          // the TaskCompletionSource unblocks when the device responds with either a success or failed message
-         int
-             wait_time = responseTimeout; // the max wait time to get a response from the device in milliseconds
          // The token here is passed as the state object, not as a cancellation token, so
          // cancellation does not complete this task.
          TaskCompletionSource<bool> getMessageTask = new(_cancelActivities.Token);
 
          // this TaskCompletionSource will unblock if the timeout cancellation is reached
-         using CancellationTokenSource timeoutToken = new(wait_time);
+         using CancellationTokenSource timeoutToken = new(responseTimeout);
          TaskCompletionSource<bool> timeout = new();
          _ = timeoutToken.Token.Register(() => timeout.SetResult(true));
 
