@@ -553,7 +553,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
    private const ushort WAIT_BETWEEN_MESSAGES = 50; // number of milliseconds to wait between consecutive messages
 
    private static readonly char[] _separator = [' '];
-   private readonly Dorrorel_Core.Interfaces.Communications.IDorrorelCommunication _communicationDriver;
+   private readonly IDorrorelCommunication _communicationDriver;
    private readonly List<string> _currentBlockLines = [];
    private string? _currentHeader; // header of the block being parsed
    private CancellationTokenSource _cancelActivities = new();
