@@ -660,7 +660,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
 
    #region Transport receive handling
 
-   private event EventHandler<MessageResponse>? AckFunctionReceived;
+   private event EventHandler<MessageResponse>? ResponseReceived;
    private readonly ThreadSafeStringBuilder _buffer = new();
    private readonly object _receiveProcessLock = new();
 
@@ -703,7 +703,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
                _currentBlockLines.Clear();
                // Only the sender currently waiting is subscribed, so an unsolicited response with
                // no waiter is dropped.
-               AckFunctionReceived?.Invoke(this, new MessageResponse { IsSuccess = true });
+               ResponseReceived?.Invoke(this, new MessageResponse { IsSuccess = true });
                continue;
                }
 
@@ -712,7 +712,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
                ClassLogger.Warning("[{Device}]: Received NACK or BUSY response]", this);
                _currentHeader = null;
                _currentBlockLines.Clear();
-               AckFunctionReceived?.Invoke(this, new MessageResponse { IsSuccess = false });
+               ResponseReceived?.Invoke(this, new MessageResponse { IsSuccess = false });
                continue;
                }
 
@@ -785,7 +785,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
          _ = timeoutToken.Token.Register(() => timeout.SetResult(true));
 
          // registers this task against the response event
-         AckFunctionReceived += OnAckFunctionReceived;
+         ResponseReceived += OnResponseReceived;
 
          var messageTask = getMessageTask.Task;
          try
@@ -797,7 +797,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
             }
          catch (Exception e)
             {
-            AckFunctionReceived -= OnAckFunctionReceived;
+            ResponseReceived -= OnResponseReceived;
             if (_cancelActivities.IsCancellationRequested)
                {
                return false;
@@ -810,7 +810,7 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
          // block here until the function is either successful, the full timeout has elapsed, or the transport is cancelled
          Task<bool> completedTask = await Task.WhenAny(messageTask, timeout.Task);
          // A wait that ends without a response leaves no handler behind to take a later one.
-         AckFunctionReceived -= OnAckFunctionReceived;
+         ResponseReceived -= OnResponseReceived;
          // An Unregister during the wait makes the call fail even if the device already
          // acknowledged.
          if (!_registered)
@@ -853,14 +853,14 @@ public class BlackMagicDesignVideoHubDriver : IDorrorelRegistration
 
          // this event is for the success/failed response message from the device
          // the response will unblock the above Task if the response shows a success
-         void OnAckFunctionReceived(object? _, MessageResponse response)
+         void OnResponseReceived(object? _, MessageResponse response)
             {
             ClassLogger.Verbose("[{Device}]: Received response for message {Message}. Response: {Response}",
                this, message, response.IsSuccess ? ACK_TOKEN : "NACK");
             // TrySetResult is used because a duplicate response after completion must not throw.
             _ = getMessageTask.TrySetResult(response.IsSuccess);
             // The handler unsubscribes itself, so each wait consumes exactly one response.
-            AckFunctionReceived -= OnAckFunctionReceived;
+            ResponseReceived -= OnResponseReceived;
             }
          }
       finally
